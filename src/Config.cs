@@ -267,12 +267,6 @@ namespace BriveTo
             // The HashSet removes duplicate ports, so a preferred port of 80 scans 80, 8080 and
             // 8081. The order doesn't matter because the results are sorted.
             var portas = new List<int>(new HashSet<int>(new[] { portaPreferida, 80, 8080, 8081 }));
-            int w, io;
-            System.Threading.ThreadPool.GetMinThreads(out w, out io);
-            // Raises the pool minimum to 160 threads so the blocking waits inside ForEach start at
-            // once instead of waiting for slow thread injection. The change is only ever an
-            // increase, it applies to the whole process, and it is never reverted.
-            if (w < 160) System.Threading.ThreadPool.SetMinThreads(160, io);
             var alvos = new List<string>();
             foreach (string l in Enderecos())
             {
@@ -282,7 +276,9 @@ namespace BriveTo
                         alvos.Add(prefixo + i + ":" + porta);
             }
             var achados = new List<string>();
-            System.Threading.Tasks.Parallel.ForEach(alvos, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 160 }, alvo =>
+            // Up to 160 targets at once, each on a thread of its own (FiosProprios), so the blocking
+            // waits start at once and never hold back the pool threads that complete the connects.
+            System.Threading.Tasks.Parallel.ForEach(alvos, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 160, TaskScheduler = new FiosProprios() }, alvo =>
             {
                 var partes = alvo.Split(':');
                 try
@@ -308,6 +304,18 @@ namespace BriveTo
         }
     }
 
+    /// <summary>
+    /// Runs each task on a new background thread. Rede.Procurar needs it: its tasks block, and a thread
+    /// pool that grows slowly (Mono's ignores SetMinThreads) would then also starve the callbacks that
+    /// complete their connects, so that no server is found.
+    /// </summary>
+    internal class FiosProprios : System.Threading.Tasks.TaskScheduler
+    {
+        protected override void QueueTask(System.Threading.Tasks.Task t) { new System.Threading.Thread(() => TryExecuteTask(t)) { IsBackground = true }.Start(); }
+        protected override bool TryExecuteTaskInline(System.Threading.Tasks.Task t, bool jaNaFila) { return TryExecuteTask(t); }
+        protected override IEnumerable<System.Threading.Tasks.Task> GetScheduledTasks() { return null; }
+    }
+
     internal static class BaseDados
     {
         public static System.Collections.Generic.Dictionary<string, object> Chamar(
@@ -330,9 +338,10 @@ namespace BriveTo
                 // closes its output.
                 string saida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(20000);
-                string resultado = "";
+                string resultado = null;
                 // Only the last line starting with "{" is kept. For example, "Notice:
-                // x\n{\"ok\":true}" yields {"ok":true}.
+                // x\n{\"ok\":true}" yields {"ok":true}. With no such line resultado stays null, and
+                // Deserialize throws into the catch.
                 foreach (var linha in saida.Split('\n'))
                     if (linha.Trim().StartsWith("{")) resultado = linha.Trim();
                 try { return js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(resultado); }
