@@ -1,6 +1,7 @@
 #!/bin/sh
 # Starts the launcher under Mono with the stand-ins of stubs/ (see README.md): builds when there is no
-# build yet, copies the stand-in XAMPP folder to ~/xampp when it is not there, and puts the browser and the firewall stand-ins where the launcher looks for them.
+# build yet, copies the stand-in XAMPP folder to ~/xampp when it is not there, and puts the browser and
+# the firewall stand-ins where the launcher looks for them.
 aqui=$(cd "$(dirname "$0")" && pwd)
 export MONO_IOMAP=all PATH="$aqui/stubs/bin:$PATH"
 chrome=${XDG_DATA_HOME:-$HOME/.local/share}/Google/Chrome/Application

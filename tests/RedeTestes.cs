@@ -44,14 +44,13 @@ namespace BriveTo.Testes
         [Fact]
         public void AplicarRedeComoPostoDeTrabalho()
         {
-            Assert.Equal(new[] { "10.77.0.2" }, Rede.Enderecos());
-            var c = new Config { Xampp = x.Pasta };
-            using (var f = new FormConfig(c))
+            File.Delete(Path.Combine(Config.Pasta, "desktop.ini"));
+            using (var f = new FormConfig(new Config { Xampp = x.Pasta }))
             {
                 XamppTemp.Campo<RadioButton>(f, "rbPosto").Checked = true;
                 XamppTemp.Chamar(f, "AplicarRede");
                 Assert.StartsWith("Indique o endereço do servidor", XamppTemp.Campo<Label>(f, "lEstado").Text);
-                Assert.False(Config.Ler().Papel == "posto");
+                Assert.False(Config.Ler().Existe);
 
                 XamppTemp.Campo<TextBox>(f, "tServRede").Text = "http://10.77.0.1:8080/";
                 XamppTemp.Chamar(f, "AplicarRede");

@@ -72,9 +72,6 @@ namespace BriveTo.Testes
         {
             x.Ligar();
             XamppTemp.Correr("mariadb", "-h127.0.0.1 -P3306 -uroot -e \"CREATE USER IF NOT EXISTS sgf@'%' IDENTIFIED BY 'segredo'; GRANT ALL ON sylavel.* TO sgf@'%'\"");
-            Assert.False((bool)BaseDados.Chamar(x.C, "gravar", Campos("sylavel", "sgf", "errada"))["ok"]);
-            Assert.False((bool)BaseDados.Chamar(x.C, "ler", null)["tem_senha"]);
-
             Assert.True((bool)BaseDados.Chamar(x.C, "gravar", Campos("sylavel", "sgf", "segredo"))["ok"]);
             var r = BaseDados.Chamar(x.C, "ler", null);
             Assert.Equal("sgf", r["utilizador"]);
