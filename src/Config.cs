@@ -334,8 +334,9 @@ namespace BriveTo
             si.WorkingDirectory = Path.GetDirectoryName(c.ScriptBd);
             using (var p = System.Diagnostics.Process.Start(si))
             {
-                // Stdout is read to the end before the wait, so the read finishes only when PHP
-                // closes its output.
+                // Stderr is drained in the background, so that PHP never blocks on a full pipe; stdout is
+                // read to the end before the wait, so the read finishes only when PHP closes its output.
+                p.BeginErrorReadLine();
                 string saida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(20000);
                 string resultado = null;

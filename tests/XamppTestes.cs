@@ -82,7 +82,7 @@ namespace BriveTo.Testes
         }
 
         [Fact]
-        public void RespostaQueNaoEJsonDaErro()
+        public async System.Threading.Tasks.Task RespostaQueNaoEJsonDaErro()
         {
             string pasta = Path.Combine(x.Pasta, "outro");
             Directory.CreateDirectory(Path.Combine(pasta, "htdocs", "html"));
@@ -91,6 +91,11 @@ namespace BriveTo.Testes
             var r = BaseDados.Chamar(new Config { Xampp = pasta }, "ler", null);
             Assert.False((bool)r["ok"]);
             Assert.StartsWith("Resposta inesperada do PHP: PHP Fatal error", (string)r["mensagem"]);
+            // Muitos avisos no stderr não podem encher o canal e parar o PHP.
+            File.WriteAllText(Path.Combine(pasta, "htdocs", "html", "desktop_bd.php"), "<?php fwrite(STDERR, str_repeat(\"Warning: aviso\\n\", 20000)); echo \"{\\\"ok\\\":true}\\n\";");
+            var t = System.Threading.Tasks.Task.Run(() => BaseDados.Chamar(new Config { Xampp = pasta }, "ler", null));
+            Assert.Same(t, await System.Threading.Tasks.Task.WhenAny(t, System.Threading.Tasks.Task.Delay(15000)));
+            Assert.True((bool)t.Result["ok"]);
         }
     }
 }
