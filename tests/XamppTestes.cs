@@ -87,13 +87,15 @@ namespace BriveTo.Testes
             string pasta = Path.Combine(x.Pasta, "outro");
             Directory.CreateDirectory(Path.Combine(pasta, "htdocs", "html"));
             XamppTemp.Correr("cp", "-r \"" + Path.Combine(x.Pasta, "php") + "\" \"" + pasta + "\"");
-            File.WriteAllText(Path.Combine(pasta, "htdocs", "html", "desktop_bd.php"), "PHP Fatal error: sem base de dados\n");
-            var r = BaseDados.Chamar(new Config { Xampp = pasta }, "ler", null);
+            string script = Path.Combine(pasta, "htdocs", "html", "desktop_bd.php");
+            var c = new Config { Xampp = pasta };
+            File.WriteAllText(script, "PHP Fatal error: sem base de dados\n");
+            var r = BaseDados.Chamar(c, "ler", null);
             Assert.False((bool)r["ok"]);
             Assert.StartsWith("Resposta inesperada do PHP: PHP Fatal error", (string)r["mensagem"]);
             // Muitos avisos no stderr não podem encher o canal e parar o PHP.
-            File.WriteAllText(Path.Combine(pasta, "htdocs", "html", "desktop_bd.php"), "<?php fwrite(STDERR, str_repeat(\"Warning: aviso\\n\", 20000)); echo \"{\\\"ok\\\":true}\\n\";");
-            var t = System.Threading.Tasks.Task.Run(() => BaseDados.Chamar(new Config { Xampp = pasta }, "ler", null));
+            File.WriteAllText(script, "<?php fwrite(STDERR, str_repeat(\"Warning: aviso\\n\", 20000)); echo \"{\\\"ok\\\":true}\\n\";");
+            var t = System.Threading.Tasks.Task.Run(() => BaseDados.Chamar(c, "ler", null));
             Assert.Same(t, await System.Threading.Tasks.Task.WhenAny(t, System.Threading.Tasks.Task.Delay(15000)));
             Assert.True((bool)t.Result["ok"]);
         }
