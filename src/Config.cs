@@ -268,9 +268,9 @@ namespace BriveTo
             // 8081. The order doesn't matter because the results are sorted.
             var portas = new List<int>(new HashSet<int>(new[] { portaPreferida, 80, 8080, 8081 }));
             var alvos = new List<string>();
-            foreach (string l in Enderecos())
+            foreach (string endereco in Enderecos())
             {
-                string prefixo = l.Substring(0, l.LastIndexOf('.') + 1);
+                string prefixo = endereco.Substring(0, endereco.LastIndexOf('.') + 1);
                 for (int i = 1; i < 255; i++)
                     foreach (int porta in portas)
                         alvos.Add(prefixo + i + ":" + porta);
@@ -355,8 +355,8 @@ namespace BriveTo
     {
         private static string Primeiro(params string[] caminhos)
         {
-            foreach (string c in caminhos)
-                if (!string.IsNullOrEmpty(c) && File.Exists(c)) return c;
+            foreach (string caminho in caminhos)
+                if (!string.IsNullOrEmpty(caminho) && File.Exists(caminho)) return caminho;
             // Returns null when none of the candidate paths exist.
             return null;
         }

@@ -58,8 +58,8 @@ namespace BriveTo
             // and moves it to (6,6).
             GroupBox gSis = Grupo("Sistema", 76, 190);
             Campo(gSis, "Endereço do sistema", tUrl, 26, c.Url);
-            Label aiu = new Label() { Text = "Neste computador: http://localhost/index.php · Na nuvem: https://domínio/index.php", ForeColor = Color.Gray, AutoSize=false, Size=new Size(328,18), AutoEllipsis=true, Font=new Font("Segoe UI",7.5f), Location = new Point(166,52)};
-            gSis.Controls.Add(aiu);
+            Label exemplos = new Label() { Text = "Neste computador: http://localhost/index.php · Na nuvem: https://domínio/index.php", ForeColor = Color.Gray, AutoSize=false, Size=new Size(328,18), AutoEllipsis=true, Font=new Font("Segoe UI",7.5f), Location = new Point(166,52)};
+            gSis.Controls.Add(exemplos);
             Rotulo(gSis, "Navegador", 78);
             cNav.DropDownStyle = ComboBoxStyle.DropDownList;
             cNav.Items.AddRange(new object[] { "Automático (Edge)", "Microsoft Edge", "Google Chrome" });
@@ -122,15 +122,15 @@ namespace BriveTo
             gRede.Controls.Add(nota);
             // Sharing is enabled only for a server on a machine where c.Local holds. The address
             // box, search button and result list are enabled only for a workstation.
-            EventHandler sp = (x, e) => { bool s = rbServ.Checked; chkPartilhar.Enabled = s && c.Local; lEnderecos.Enabled = s; tServRede.Enabled = !s; bProc.Enabled = !s; lstAchados.Enabled = !s; };
-            rbServ.CheckedChanged += sp; rbPosto.CheckedChanged += sp;
+            EventHandler aoMudarPapel = (x, e) => { bool s = rbServ.Checked; chkPartilhar.Enabled = s && c.Local; lEnderecos.Enabled = s; tServRede.Enabled = !s; bProc.Enabled = !s; lstAchados.Enabled = !s; };
+            rbServ.CheckedChanged += aoMudarPapel; rbPosto.CheckedChanged += aoMudarPapel;
             (c.Papel == "posto" ? rbPosto : rbServ).Checked = true;
             // The checkbox shows the current sharing state reported by Rede, not a value saved in
             // Config.
             chkPartilhar.Checked = Rede.Partilhado(c);
             // Runs once more so the enabled state matches the role even if setting Checked fired
             // no change event.
-            sp(null, null);
+            aoMudarPapel(null, null);
             MostrarEnderecos();
 
             bProc.Click += (x, e) =>
