@@ -293,7 +293,7 @@ namespace BriveTo
                     }
                     var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + alvo + "/html/rede_info.php");
                     req.Timeout = 1500; req.ReadWriteTimeout = 1500;
-                    using (var resp = req.GetResponse()) using (var leitor = new System.IO.StreamReader(resp.GetResponseStream()))
+                    using (var resp = req.GetResponse()) using (var leitor = new StreamReader(resp.GetResponseStream()))
                         if (leitor.ReadToEnd().Contains("Sylavel SGF"))
                             lock (achados) achados.Add(alvo.EndsWith(":80") ? partes[0] : alvo);
                 }
@@ -318,14 +318,14 @@ namespace BriveTo
 
     internal static class BaseDados
     {
-        public static System.Collections.Generic.Dictionary<string, object> Chamar(
-            Config c, string acao, System.Collections.Generic.Dictionary<string, object> dados)
+        public static Dictionary<string, object> Chamar(
+            Config c, string acao, Dictionary<string, object> dados)
         {
             var js = new System.Web.Script.Serialization.JavaScriptSerializer();
             // A null dados is sent as an empty object. Base64 keeps the JSON's quotes and spaces
             // intact in a single command-line argument.
-            string json = js.Serialize(dados ?? new System.Collections.Generic.Dictionary<string, object>());
-            string parametros = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json));
+            string json = js.Serialize(dados ?? new Dictionary<string, object>());
+            string parametros = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
             var si = new System.Diagnostics.ProcessStartInfo(c.PhpExe,
                 "\"" + c.ScriptBd + "\" " + acao + " " + parametros);
             si.UseShellExecute = false; si.CreateNoWindow = true;
@@ -345,8 +345,8 @@ namespace BriveTo
                 // Deserialize throws into the catch.
                 foreach (var linha in saida.Split('\n'))
                     if (linha.Trim().StartsWith("{")) resultado = linha.Trim();
-                try { return js.Deserialize<System.Collections.Generic.Dictionary<string, object>>(resultado); }
-                catch { return new System.Collections.Generic.Dictionary<string, object> { { "ok", false }, { "mensagem", "Resposta inesperada do PHP: " + saida } }; }
+                try { return js.Deserialize<Dictionary<string, object>>(resultado); }
+                catch { return new Dictionary<string, object> { { "ok", false }, { "mensagem", "Resposta inesperada do PHP: " + saida } }; }
             }
         }
     }

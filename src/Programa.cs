@@ -36,7 +36,7 @@ namespace BriveTo
             Config c = Config.Ler();
 
             // Abre as configurações na primeira vez, com Shift premido, ou com "--configurar".
-            bool configurar = !c.Existe || (Control.ModifierKeys & System.Windows.Forms.Keys.Shift) == System.Windows.Forms.Keys.Shift ||
+            bool configurar = !c.Existe || (Control.ModifierKeys & Keys.Shift) == Keys.Shift ||
                               Array.IndexOf(args, "--configurar") >= 0;
 
             // One handler covers both paths, including exceptions raised inside the settings form.
