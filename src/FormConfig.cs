@@ -162,7 +162,7 @@ namespace BriveTo
             tabs.Location = new Point(14, 72); tabs.Size = new Size(532, 432); tabs.Font = Font;
             string[] nomes = { "Sistema", "Base de dados", "Rede" };
             GroupBox[] caixas = { gSis, gBd, gRede };
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < caixas.Length; i++)
             {
                 TabPage pg = new TabPage(nomes[i]); pg.BackColor = Color.White;
                 // Campo added gSis and gBd to the form, so they are removed first and each box
@@ -234,8 +234,8 @@ namespace BriveTo
             }
             else
             {
-                // The role and any URL change are saved at 232 even when the c.Local check then
-                // stops here.
+                // The role and any URL change are saved by Gravar below even when the c.Local check
+                // then stops here.
                 c.Papel = "servidor";
                 // Se falar com o sistema por IP (usado por um posto), passa a ser o próprio computador
                 if (c.Url.Contains("://") && !c.UrlLocal)
