@@ -97,7 +97,7 @@ namespace BriveTo.Testes
             File.WriteAllText(script, "<?php fwrite(STDERR, str_repeat(\"Warning: aviso\\n\", 20000)); echo \"{\\\"ok\\\":true}\\n\";");
             var t = System.Threading.Tasks.Task.Run(() => BaseDados.Chamar(c, "ler", null));
             Assert.Same(t, await System.Threading.Tasks.Task.WhenAny(t, System.Threading.Tasks.Task.Delay(15000)));
-            Assert.True((bool)t.Result["ok"]);
+            Assert.True((bool)(await t)["ok"]);
         }
     }
 }
